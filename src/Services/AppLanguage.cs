@@ -1,0 +1,3 @@
+namespace CopyMoveTool.Services;
+
+public enum AppLanguage { French, English }

@@ -1,0 +1,3 @@
+namespace CopyMoveTool.Services;
+
+public enum CopyJobMode { FullTree, FileList }
