@@ -59,7 +59,7 @@ public class FileTreeItem : INotifyPropertyChanged
         SetIsChecked(state, false, true);
     }
 
-    private static string FormatSize(long bytes)
+    internal static string FormatSize(long bytes)
     {
         string[] sizes = { "o", "Ko", "Mo", "Go", "To" };
         double len = bytes;

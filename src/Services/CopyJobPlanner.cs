@@ -1,3 +1,4 @@
+using System.IO;
 using CopyMoveTool.Models;
 
 namespace CopyMoveTool.Services;

@@ -152,7 +152,7 @@ public class Loc : INotifyPropertyChanged
     /// </summary>
     public static Loc Current { get; } = new();
 
-    private AppLanguage _language = AppLanguage.Fr;
+    private AppLanguage _language = AppLanguage.French;
     public AppLanguage Language
     {
         get => _language;
@@ -167,7 +167,7 @@ public class Loc : INotifyPropertyChanged
 
     /// <summary>Indexeur principal : une clé sans traduction associée est renvoyée telle quelle.</summary>
     public string this[string key] =>
-        (_language == AppLanguage.Fr ? Fr : En).TryGetValue(key, out string? value) ? value : key;
+        (_language == AppLanguage.French ? Fr : En).TryGetValue(key, out string? value) ? value : key;
 
     /// <summary>Raccourci pour les messages formatés.</summary>
     public string Format(string key, params object[] args) => string.Format(this[key], args);

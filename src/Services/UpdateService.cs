@@ -7,7 +7,10 @@ namespace CopyMoveTool.Services;
 
 public class UpdateService
 {
-    private const string VersionUrl = "https://updates.example/downloads/doomycopy/version.json";
+    // COPYMOVETOOL_UPDATE_URL points the check at another version file, such as a local server.
+    private static string VersionUrl =>
+        Environment.GetEnvironmentVariable("COPYMOVETOOL_UPDATE_URL")
+        ?? "https://updates.example/downloads/doomycopy/version.json";
     private static readonly HttpClient Http = new HttpClient();
 
     public static Version CurrentVersion =>
