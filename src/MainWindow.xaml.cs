@@ -74,7 +74,6 @@ public partial class MainWindow : Window
     private void PickFolder(TextBox box, string titleKey)
     {
         OpenFolderDialog dialog = new() { Title = Loc.Current[titleKey] };
-        if (Directory.Exists(box.Text)) dialog.InitialDirectory = box.Text;
         if (dialog.ShowDialog(this) == true) box.Text = dialog.FolderName;
     }
 
