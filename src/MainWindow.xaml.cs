@@ -80,12 +80,7 @@ public partial class MainWindow : Window
     private async void Load_Click(object sender, RoutedEventArgs e)
     {
         var loc = Loc.Current;
-        string source = SourceBox.Text.Trim();
-        if (!Directory.Exists(source))
-        {
-            Warn("MsgInvalidSource", "MissingFolderTitle");
-            return;
-        }
+        if (ValidSource() is not string source) return;
 
         StatusText.Text = loc["StatusLoadingTree"];
         EmptyTreeText.Visibility = Visibility.Collapsed;
@@ -142,11 +137,7 @@ public partial class MainWindow : Window
     {
         var loc = Loc.Current;
         string dest = DestinationBox.Text.Trim();
-        if (!Directory.Exists(SourceBox.Text.Trim()))
-        {
-            Warn("MsgInvalidSource", "MissingFolderTitle");
-            return;
-        }
+        if (ValidSource() == null) return;
         if (dest.Length == 0)
         {
             Warn("MsgInvalidDestination", "MissingFolderTitle");
@@ -259,6 +250,15 @@ public partial class MainWindow : Window
     {
         LogBox.AppendText(line + Environment.NewLine);
         LogBox.ScrollToEnd();
+    }
+
+    /// <summary>The source box's folder, or null once the user is told that it doesn't exist.</summary>
+    private string? ValidSource()
+    {
+        string source = SourceBox.Text.Trim();
+        if (Directory.Exists(source)) return source;
+        Warn("MsgInvalidSource", "MissingFolderTitle");
+        return null;
     }
 
     private void Warn(string messageKey, string titleKey)
