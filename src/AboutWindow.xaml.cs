@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -21,8 +22,10 @@ public partial class AboutWindow : Window
         _versionString = version != null ? $"{version.Major}.{version.Minor}.{version.Build}" : "";
 
         // The handler re-renders both headings when the language changes while the dialog is open;
-        // it stays attached to Loc.Current after the window closes.
-        Services.Loc.Current.PropertyChanged += (_, _) => RefreshVersionTexts();
+        // it is detached from Loc.Current when the window closes.
+        PropertyChangedEventHandler onLanguageChanged = (_, _) => RefreshVersionTexts();
+        Services.Loc.Current.PropertyChanged += onLanguageChanged;
+        Closed += (_, _) => Services.Loc.Current.PropertyChanged -= onLanguageChanged;
         RefreshVersionTexts();
     }
 

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 
 namespace CopyMoveTool.Services;
@@ -73,7 +75,9 @@ public class UpdateService
             del "%~f0"
             """;
 
-        await File.WriteAllTextAsync(scriptPath, script);
+        // cmd reads a batch file in the console's OEM code page, so accented paths are written in it.
+        await File.WriteAllTextAsync(scriptPath, script,
+            Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
         Process.Start(new ProcessStartInfo
         {
             FileName = scriptPath,
