@@ -10,7 +10,7 @@ namespace CopyMoveTool.Tests;
 // Run alone, as the update test below moves the temporary folder for the whole process.
 [CollectionDefinition(nameof(UpdateServiceTests), DisableParallelization = true)]
 [Collection(nameof(UpdateServiceTests))]
-public class UpdateServiceTests
+public class UpdateServiceTests : TempTree
 {
     private static HttpListener Serve(out int port)
     {
@@ -53,8 +53,7 @@ public class UpdateServiceTests
     [Fact]
     public async Task ApplyUpdate_WritesTheScriptInTheConsoleCodePage_SoAccentedPathsSurvive()
     {
-        Encodings.EnsureRegistered();
-        string temp = Directory.CreateTempSubdirectory("copymovetool-é-").FullName;
+        string temp = Directory.CreateDirectory(Path.Combine(Root, "é")).FullName;
         string? previous = Environment.GetEnvironmentVariable("TMPDIR");
         Environment.SetEnvironmentVariable("TMPDIR", temp);
         try
@@ -76,7 +75,6 @@ public class UpdateServiceTests
         finally
         {
             Environment.SetEnvironmentVariable("TMPDIR", previous);
-            Directory.Delete(temp, true);
         }
     }
 }
