@@ -151,7 +151,7 @@ public class CopyExecutor
                 // Every non-blank line counts, including skipped-file lines shown by /V, so this
                 // is a count of log lines rather than of files copied.
                 processed++;
-                ProgressChanged?.Invoke(Math.Min(processed, Math.Max(total, processed)), Math.Max(total, processed));
+                ProgressChanged?.Invoke(processed, Math.Max(total, processed));
 
                 // Robocopy affiche le chemin complet du fichier sur ses lignes d'opération : on en profite
                 // pour retrouver sa taille et suivre la progression des octets tous fichiers confondus.
